@@ -14,6 +14,9 @@ namespace Hoveur.App
         Hoveur.Core.Size cardSize;
         bool showsCaption;
 
+        /// <summary>Fetches remote pictures; the timeout is short, since the hover waits on it.</summary>
+        static readonly System.Net.Http.HttpClient Web = new() { Timeout = TimeSpan.FromSeconds(3) };
+
         public PreviewWindow()
         {
             InitializeComponent();
@@ -74,9 +77,19 @@ namespace Hoveur.App
         {
             try
             {
+                var source = new Uri(path, UriKind.Absolute);
                 var image = new BitmapImage();
                 image.BeginInit();
-                image.UriSource = new Uri(path, UriKind.Absolute);
+                if (source.IsFile)
+                {
+                    image.UriSource = source;
+                }
+                else
+                {
+                    // A web address is fetched here: given as UriSource, it would download in the
+                    // background, and Freeze would throw on a bitmap still downloading.
+                    image.StreamSource = new MemoryStream(Web.GetByteArrayAsync(source).GetAwaiter().GetResult());
+                }
                 image.CacheOption = BitmapCacheOption.OnLoad;
                 // Decoding caps the pixel width and keeps the height in proportion.
                 image.DecodePixelWidth = PreviewLayout.DecodePixels(cardSize);
@@ -87,7 +100,8 @@ namespace Hoveur.App
                 return image;
             }
             // An undecodable or unreachable file means there is nothing to show.
-            catch (Exception ex) when (ex is NotSupportedException or IOException or UriFormatException or ArgumentException)
+            catch (Exception ex) when (ex is NotSupportedException or IOException or UriFormatException or ArgumentException
+                or System.Net.Http.HttpRequestException or OperationCanceledException)
             {
                 Diagnostics.Log($"  [preview] {path} could not be decoded: {ex.Message}");
                 return null;

@@ -19,8 +19,6 @@ namespace Hoveur.App
             // Diagnostics stay quiet unless the process was launched with --debug among its
             // arguments.
             Hoveur.Core.Diagnostics.Verbose = e.Args.Contains("--debug");
-            // The sink discards every line, so even verbose logging writes nothing anywhere.
-            Hoveur.Core.Diagnostics.Sink = line => { };
 
             // Other copies are dealt with before this one creates its window and tray icon.
             CloseOlderCopies();
