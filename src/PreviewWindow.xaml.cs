@@ -101,7 +101,7 @@ namespace Hoveur.App
             }
             // An undecodable or unreachable file means there is nothing to show.
             catch (Exception ex) when (ex is NotSupportedException or IOException or UriFormatException or ArgumentException
-                or System.Net.Http.HttpRequestException or OperationCanceledException)
+                or FileFormatException or System.Net.Http.HttpRequestException or OperationCanceledException)
             {
                 Diagnostics.Log($"  [preview] {path} could not be decoded: {ex.Message}");
                 return null;

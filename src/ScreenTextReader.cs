@@ -22,7 +22,8 @@ public static class ScreenTextReader
 {
     /// <summary>
     /// A strip wide and short around the pointer, so that a long path on one line is captured whole
-    /// while little of the lines above and below comes with it.
+    /// while little of the lines above and below comes with it. Once magnified it must still fit the
+    /// recogniser, so the width is narrowed where it would not.
     /// </summary>
     private static readonly System.Drawing.Size StripSize = new(2400, 64);
     /// <summary>
@@ -238,14 +239,22 @@ public static class ScreenTextReader
             return null;
         }
         var strip = StripAround(point);
+        // Integer scale of at least 1; a strip already at or above the legible height is
+        // recognised unscaled.
+        var scale = Math.Max(1, (int)Math.Ceiling((double)LegibleHeight / strip.Height));
+        // The recogniser refuses an image larger than its maximum dimension, so a strip too wide
+        // once magnified is narrowed about the pointer to what fits.
+        var fits = (int)OcrEngine.MaxImageDimension / scale;
+        if (strip.Width > fits)
+        {
+            strip = new(Math.Clamp(point.X - fits / 2, strip.Left, strip.Right - fits), strip.Y,
+                fits, strip.Height);
+        }
         using var capture = Win32.CaptureStrip(strip);
         if (capture is null)
         {
             return null;
         }
-        // Integer scale of at least 1; a strip already at or above the legible height is
-        // recognised unscaled.
-        var scale = Math.Max(1, (int)Math.Ceiling((double)LegibleHeight / strip.Height));
         using Bitmap? magnified = scale > 1 ? Magnify(capture, scale) : null;
 
         var result = await Recognise(magnified ?? capture);
@@ -254,13 +263,14 @@ public static class ScreenTextReader
             return null;
         }
 
-        // The pointer's x in the recognised image's coordinates: relative to the strip, then
-        // scaled like the image.
+        // The pointer in the recognised image's coordinates: relative to the strip, then scaled
+        // like the image.
         var pointerX = (point.X - strip.X) * scale;
+        var pointerY = (point.Y - strip.Y) * scale;
         foreach (var line in result.Lines)
         {
             var text = ImageReference.NormaliseRecognition(line.Text);
-            if (OffsetOf(line, pointerX, text) is not { } offset)
+            if (OffsetOf(line, pointerX, pointerY, text) is not { } offset)
             {
                 continue;
             }
@@ -292,7 +302,7 @@ public static class ScreenTextReader
     }
 
     /// <summary>The offset the pointer falls on within a recognised line, if so.</summary>
-    private static int? OffsetOf(OcrLine line, double pointerX, string text)
+    private static int? OffsetOf(OcrLine line, double pointerX, double pointerY, string text)
     {
         var searchedFrom = 0;
         foreach (var word in line.Words)
@@ -306,7 +316,10 @@ public static class ScreenTextReader
                 // in, keeping later words roughly placed.
                 at = searchedFrom;
             }
-            if (pointerX >= word.BoundingRect.Left && pointerX <= word.BoundingRect.Right)
+            // The pointer must be on the word down as well as across, or a word on a line above or
+            // below at the same x would be taken.
+            if (pointerX >= word.BoundingRect.Left && pointerX <= word.BoundingRect.Right &&
+                pointerY >= word.BoundingRect.Top && pointerY <= word.BoundingRect.Bottom)
             {
                 // The middle of the word, e.g. a word of 10 characters found at 4 gives offset 9.
                 return at + word.Text.Length / 2;
@@ -352,8 +365,8 @@ public static class ScreenTextReader
             // Handed over as a BMP stream because the recogniser takes a SoftwareBitmap, which the
             // WinRT decoder produces from an encoded stream.
             bitmap.Save(memory, System.Drawing.Imaging.ImageFormat.Bmp);
-            var stream = new InMemoryRandomAccessStream();
-            var writer = new DataWriter(stream);
+            using var stream = new InMemoryRandomAccessStream();
+            using var writer = new DataWriter(stream);
             writer.WriteBytes(memory.ToArray());
             await writer.StoreAsync();
             await writer.FlushAsync();

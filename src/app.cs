@@ -71,8 +71,8 @@ namespace Hoveur.App
                     }
 
                     // CloseMainWindow asks the process over its message pump.
-                    // One that cannot be asked is ended outright.
-                    if (!process.CloseMainWindow())
+                    // One that cannot be asked, or does not exit when asked, is ended outright.
+                    if (!process.CloseMainWindow() || !process.WaitForExit(TimeSpan.FromSeconds(2)))
                     {
                         process.Kill();
                     }
