@@ -28,8 +28,8 @@ public static class PreviewLayout
     /// <summary>The picture's box within the margin, above the caption bar when a caption shows.</summary>
     public static Rect Image(Size size, bool caption)
     {
-        var caption_ = Caption(size);
-        var bottom = caption ? caption_.Y + caption_.Height + Margin / 2 : Margin;
+        var captionBar = Caption(size);
+        var bottom = caption ? captionBar.Y + captionBar.Height + Margin / 2 : Margin;
         return new Rect(Margin, bottom, size.Width - 2 * Margin, size.Height - Margin - bottom);
     }
 

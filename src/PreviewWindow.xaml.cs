@@ -47,9 +47,9 @@ namespace Hoveur.App
             Picture.MaxHeight = image.Height;
 
             // The bottom margin keeps the caption inside its bar.
-            var caption_ = PreviewLayout.Caption(size);
-            Caption.Margin = new(caption_.X, 0, caption_.X, caption_.Y);
-            Caption.MaxWidth = caption_.Width;
+            var captionBar = PreviewLayout.Caption(size);
+            Caption.Margin = new(captionBar.X, 0, captionBar.X, captionBar.Y);
+            Caption.MaxWidth = captionBar.Width;
             Caption.Visibility = caption ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 
             var message = PreviewLayout.Message(size);

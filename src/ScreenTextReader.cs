@@ -85,8 +85,8 @@ public static class ScreenTextReader
         {
             // A reference found at the offset wins, but only where it resolves; otherwise the
             // wrapped-line join gets its chance.
-            if (ImageReference.ReferenceAt(text, offset) is { } text_reference &&
-                ImageReference.Previewable(text_reference, baseDirectory) is { } fromText)
+            if (ImageReference.ReferenceAt(text, offset) is { } reference &&
+                ImageReference.Previewable(reference, baseDirectory) is { } fromText)
             {
                 return fromText;
             }

@@ -86,13 +86,13 @@ public class ImageReferenceTests
     [Fact]
     public void RelativePathFoundThroughAdditionalRoots()
     {
-        var base_ = Folder();
+        var baseDirectory = Folder();
         var root = Folder("cat.png");
-        Assert.Null(ImageReference.Previewable("cat.png", base_));
+        Assert.Null(ImageReference.Previewable("cat.png", baseDirectory));
         ImageReference.AdditionalRoots = [Folder(), root];
         try
         {
-            Assert.Equal(Path.Combine(root, "cat.png"), ImageReference.Previewable("cat.png", base_));
+            Assert.Equal(Path.Combine(root, "cat.png"), ImageReference.Previewable("cat.png", baseDirectory));
             Assert.Equal(Path.Combine(root, "cat.png"), ImageReference.Previewable("cat.png", null));
         }
         finally
