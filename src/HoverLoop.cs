@@ -123,12 +123,11 @@ namespace Hoveur.App
             // A single request is outstanding at any time; its number settles
             // whether its answer may still present.
             int pass = ++generation;
-            var origin = point;
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    if (await ScreenTextReader.RecogniseAt(origin, baseDirectory) is not { } found) return;
+                    if (await ScreenTextReader.RecogniseAt(point, baseDirectory) is not { } found) return;
                     await panel.Dispatcher.InvokeAsync(() =>
                     {
                         // This runs on the UI thread, the same thread that bumps the generation,
@@ -139,7 +138,7 @@ namespace Hoveur.App
                         // the same reason the whole pass can be stale.
                         var arrived = Win32.CursorPosition();
                         if (!Win32.IsKeyDown(HoverModifierInfo.VirtualKey(SettingsStore.Modifier))) return;
-                        if (!HoverGeometry.AnswerStillApplies(origin.X, origin.Y, arrived.X, arrived.Y)) return;
+                        if (!HoverGeometry.AnswerStillApplies(point.X, point.Y, arrived.X, arrived.Y)) return;
 
                         Present(found, arrived);
                     });

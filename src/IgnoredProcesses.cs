@@ -72,15 +72,15 @@ namespace Hoveur.App
         }
 
         /// <summary>Process names keyed by process identifier.</summary>
-        static readonly ConcurrentDictionary<uint, string> Names = new(System.Collections.Generic.EqualityComparer<uint>.Default);
+        static readonly ConcurrentDictionary<uint, string> Names = new();
 
         /// <summary>The settings as compared against: case-insensitive and
         /// without a trailing ".exe".</summary>
         static HashSet<string> Build()
             => SettingsStore.IgnoredApplications
-                .Select(name => name.EndsWith(".exe", System.StringComparison.OrdinalIgnoreCase)
+                .Select(name => name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
                     ? name[..^4]
                     : name)
-                .ToHashSet(System.StringComparer.OrdinalIgnoreCase);
+                .ToHashSet(StringComparer.OrdinalIgnoreCase);
     }
 }

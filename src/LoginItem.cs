@@ -40,7 +40,7 @@ namespace Hoveur.App
                 }
                 // The key may be absent or locked by policy, in which case Hoveur is
                 // plainly not going to start at login.
-                catch (Exception ex) when (ex is System.UnauthorizedAccessException or System.Security.SecurityException)
+                catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
                 {
                     return false;
                 }
@@ -57,7 +57,7 @@ namespace Hoveur.App
                     if (value && Command is { } command) run.SetValue(Name, command);
                     else if (!value) run.DeleteValue(Name, throwOnMissingValue: false);
                 }
-                catch (Exception ex) when (ex is System.UnauthorizedAccessException or System.Security.SecurityException)
+                catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
                 {
                     Diagnostics.Log($"Hoveur: could not change the login item: {ex.Message}");
                 }

@@ -65,7 +65,7 @@ namespace Hoveur.App
 
             Picture.Source = image;
             Message.Visibility = System.Windows.Visibility.Collapsed;
-            Caption.Text = ImageReference.IsRemote(path) ? path : System.IO.Path.GetFileName(path);
+            Caption.Text = ImageReference.IsRemote(path) ? path : Path.GetFileName(path);
 
             Place(near);
             if (!IsVisible) Show();

@@ -18,7 +18,7 @@ namespace Hoveur.App
 
             // Diagnostics stay quiet unless the process was launched with --debug among its
             // arguments.
-            Hoveur.Core.Diagnostics.Verbose = e.Args.Contains("--debug");
+            Diagnostics.Verbose = e.Args.Contains("--debug");
 
             // Other copies are dealt with before this one creates its window and tray icon.
             CloseOlderCopies();
